@@ -17,6 +17,7 @@ namespace TessituraMailChimpNightly
 
             // retrieve app config items
             string apiKey = "";
+            string mailChimpUri = "";
             string listId = "";
             // No setting feeds this, so the sync always receives -1.
             int segmentId = -1;
@@ -51,6 +52,11 @@ namespace TessituraMailChimpNightly
             if (settings.Settings["MailChimpAPIKey"] != null)
             {
                 apiKey = settings.Settings["MailChimpAPIKey"].Value;
+            }
+
+            if (settings.Settings["MailChimpBaseURI"] != null)
+            {
+                mailChimpUri = settings.Settings["MailChimpBaseURI"].Value;
             }
 
             if (settings.Settings["MailChimpList"] != null)
@@ -142,6 +148,7 @@ namespace TessituraMailChimpNightly
                 TessituraMachine = tessMachine,
                 TessituraPassword = tessPassword,
                 TessituraUserGroup = tessUserGroup,
+                MailChimpBaseURI = mailChimpUri,
                 MailChimpAPIKey = apiKey,
                 MailChimpListID = listId,
                 MailChimpSegmentID = segmentId,
