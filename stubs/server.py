@@ -1,5 +1,5 @@
-"""Stand-in for the Tessitura (/tessitura/) and MailChimp (/mailchimp/) servers: it answers the nightly
-sync's calls from a data file's records, kept in memory. Usage: python3 stubs/server.py [port] [data file]"""
+"""Stand-in for the Tessitura (/tessitura/) and MailChimp (/mailchimp/) servers: answers the nightly
+sync's calls from a data file, kept in memory. Usage: python3 stubs/server.py [port] [data file]"""
 import hashlib, json, sys, time
 from datetime import datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -20,15 +20,13 @@ def answer(method, path, query, body):
             data[kind].append(body | {"Id": max(r["Id"] for r in data[kind]) + 1})
             return data[kind][-1]
         case [_, "tessitura", "CRM", kind, record_id]:
-            records = data[kind]
-            index = next(i for i, r in enumerate(records) if str(r["Id"]) == record_id)
+            record = next(r for r in data[kind] if str(r["Id"]) == record_id)
             if method == "PUT":
-                records[index] = body | {"Id": records[index]["Id"]}
-            return records[index]
+                record.update(body)
+            return record
         case ["GET", "mailchimp", "lists", list_id, "members"]:
             since = datetime.fromisoformat(query.get("since_last_changed", "2000-01-01T00:00Z"))
-            members = [m for m in data["members"][list_id] if datetime.fromisoformat(m["last_changed"]) > since]
-            return {"members": members[:int(query.get("count", 10))]}
+            return {"members": [m for m in data["members"][list_id] if datetime.fromisoformat(m["last_changed"]) > since]}
         case ["PUT", "mailchimp", "lists", list_id, "members", subscriber_hash]:
             members = data["members"][list_id]
             member = next((m for m in members if hashlib.md5(m["email_address"].lower().encode()).hexdigest() == subscriber_hash), None)
@@ -45,11 +43,10 @@ class Handler(BaseHTTPRequestHandler):
         url = urlsplit(self.path)
         body = json.loads(self.rfile.read(int(self.headers["Content-Length"] or 0)) or "null")
         try:
-            result = answer(self.command, url.path.strip("/").split("/"), dict(parse_qsl(url.query)), body)
-            self.send_response(200)
+            result, status = answer(self.command, url.path.strip("/").split("/"), dict(parse_qsl(url.query)), body), 200
         except (KeyError, StopIteration):
-            result = None
-            self.send_response(404)
+            result, status = None, 404
+        self.send_response(status)
         self.end_headers()
         self.wfile.write(json.dumps(result).encode())
 

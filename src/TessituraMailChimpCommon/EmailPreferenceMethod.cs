@@ -1,12 +1,8 @@
-namespace TessituraMailChimpCommon
+namespace TessituraMailChimpCommon;
+
+public enum EmailPreferenceMethod
 {
-    /// <summary>
-    /// How a MailChimp subscription is written to Tessitura.
-    /// </summary>
-    public enum EmailPreferenceMethod
-    {
-        None,
-        Keyword,
-        Emarket
-    }
+    None,
+    Keyword,
+    Emarket
 }
