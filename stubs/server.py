@@ -1,12 +1,11 @@
 """Stand-in for the Tessitura (/tessitura/) and MailChimp (/mailchimp/) servers: answers the nightly
-sync's calls from a data file, kept in memory. Usage: python3 stubs/server.py [port] [data file]"""
+sync's calls on port 8765 from stubs/data.json, kept in memory."""
 import hashlib, json, sys, time
 from datetime import datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qsl, urlsplit
 
-port = int(sys.argv[1]) if sys.argv[1:] else 8765
-data = json.load(open(sys.argv[2] if sys.argv[2:] else sys.path[0] + "/data.json"))
+data = json.load(open(sys.path[0] + "/data.json"))
 
 
 def answer(method, path, query, body):
@@ -56,6 +55,6 @@ class Handler(BaseHTTPRequestHandler):
         pass
 
 
-server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
-print(f"Listening on http://127.0.0.1:{port}/", flush=True)
+server = ThreadingHTTPServer(("127.0.0.1", 8765), Handler)
+print("Listening on http://127.0.0.1:8765/", flush=True)
 server.serve_forever()
