@@ -174,6 +174,8 @@ namespace TessituraMailChimpNightly
                 return;
             }
 
+            // saved below, so the next run reads changes made during the sync
+            var syncStarted = DateTime.Now;
             var integration = new MailChimpTessituraIntegration(config);
             integration.StatusUpdate += StatusUpdate;
             integration.Sync();
@@ -182,7 +184,7 @@ namespace TessituraMailChimpNightly
             settings.Settings.Remove("LastSyncDate");
             // Stored with a fixed pattern so Convert.ToDateTime can parse it back on the next run;
             // it is local time, matching the TimeZoneId passed to the sync.
-            settings.Settings.Add("LastSyncDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            settings.Settings.Add("LastSyncDate", syncStarted.ToString("yyyy-MM-dd HH:mm:ss"));
             // Saved only after Sync returns, so if the sync throws, the old date stays and the
             // next run covers the same window again.
             configFile.Save(ConfigurationSaveMode.Modified);                      
