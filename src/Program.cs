@@ -143,7 +143,7 @@ namespace TessituraMailChimpNightly
             var config = new MailChimpTessituraConfiguration()
             {
                 TessituraBaseURI = tessUri,
-                TessituraListID = Convert.ToInt32(tessList),
+                TessituraListID = tessList,
                 TessituraUserName = tessUsername,
                 TessituraMachine = tessMachine,
                 TessituraPassword = tessPassword,
@@ -157,8 +157,8 @@ namespace TessituraMailChimpNightly
                 KeywordUnsubscribe = unsubscribeKeywordId,
                 KeywordSubscribeValue = subscribeAttributeValue,
                 KeywordUnsubscribeValue = unsubscribeAttributeValue,
-                EmarketSubscribe = Convert.ToInt32(emarketSubscribeId),
-                EmarketUnsubscribe = Convert.ToInt32(emarketUnsubscribeId),
+                EmarketSubscribe = emarketSubscribeId,
+                EmarketUnsubscribe = emarketUnsubscribeId,
                 LastSyncDate = lastSync,
                 TimeZoneId = TimeZoneInfo.Local.Id
             };
